@@ -11,6 +11,7 @@ using Google.GData.Extensions.MediaRss;
 using Google.GData.Client;
 using Google.YouTube;
 using Functions;
+using Extensions = Functions.Extensions;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
