@@ -676,7 +676,12 @@ namespace Tube_Detonator
             HtmlDocument doc = web.Load(url);
 
             var nodes = doc.DocumentNode.SelectNodes("//div[@class=\"result-item *sr \"]");
-            return null;
+            ChannelInfo info = new ChannelInfo();
+            info.URL = url;
+            info.Videos = nodes != null ? nodes.Count : 0;
+            info.Subscribers = StripNonNumeric(doc.DocumentNode.SelectSingleNode("//*[@class='subscriber-count']").InnerText);
+            info.Views = StripNonNumeric(doc.DocumentNode.SelectSingleNode("//*[@class='view-count']").InnerText);
+            return info;
         }
 
         public static bool IsYoutubeURLValid(string url)
@@ -850,7 +855,7 @@ namespace Tube_Detonator
                 vInfo.URL = aVideo.WatchPage.AbsoluteUri.Replace("&feature=youtube_gdata_player", "");
                 Rank++;
 
-                if (PAGESIZE <= vidInfo.Count)
+                if (resultcount <= vidInfo.Count)
                     break;
 
                 vidInfo.Add(vInfo);

@@ -80,6 +80,16 @@ namespace Tube_Detonator.Tests
         }
 
         [Fact]
+        public void ChannelInfo()
+        {
+            Youtuber.ChannelInfo info = Youtuber.GetChannelInfo("http://www.youtube.com/user/stringtheory");
+            Assert.Equal("http://www.youtube.com/user/stringtheory", info.URL);
+            Assert.Equal(95000, info.Subscribers);
+            Assert.Equal(2500000, info.Views);
+            Assert.Equal(1, info.Videos);
+        }
+
+        [Fact]
         public void VideoRankParse()
         {
             Youtuber youtuber = Job("keyword", "dog training", "videoid", "dogTrain002");
@@ -136,6 +146,7 @@ namespace Tube_Detonator.Tests
             youtuber.GetSimKeywordsAndVid();
             Youtuber.KeywordsAndVideos result = (Youtuber.KeywordsAndVideos)youtuber.Result;
             Assert.Equal(new[] { 90500, 60500, 8100, 5400 }, result.Keywords.Select(k => k.Volume_Broad));
+            Assert.Equal(new[] { DogTraining1, "http://www.youtube.com/watch?v=dogTrain002" }, result.Videos.Select(v => v.URL));
 
             youtuber.Parameters["keyword"] = "sourdough bread";
             youtuber.GetSimKeywordsAndVid();
