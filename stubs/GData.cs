@@ -25,7 +25,7 @@ namespace Google.GData.Client
 
     public class Feed<T> where T : Google.YouTube.Video, new()
     {
-        internal static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
+        private static readonly XNamespace Atom = Google.YouTube.Video.Atom;
         private readonly XElement firstPage;
         private readonly bool autoPaging;
 
@@ -99,6 +99,7 @@ namespace Google.YouTube
 
     public class Video
     {
+        internal static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
         private static readonly XNamespace Media = "http://search.yahoo.com/mrss/";
         private static readonly XNamespace Yt = "http://gdata.youtube.com/schemas/2007";
         private static readonly XNamespace Gd = "http://schemas.google.com/g/2005";
@@ -114,10 +115,9 @@ namespace Google.YouTube
 
         internal void Load(XElement entry)
         {
-            XNamespace atom = Feed<Video>.Atom;
             XElement group = entry.Element(Media + "group") ?? new XElement(Media + "group");
-            Title = (string)entry.Element(atom + "title");
-            Uploader = (string)entry.Elements(atom + "author").Elements(atom + "name").FirstOrDefault();
+            Title = (string)entry.Element(Atom + "title");
+            Uploader = (string)entry.Elements(Atom + "author").Elements(Atom + "name").FirstOrDefault();
             Description = (string)group.Element(Media + "description");
             Keywords = (string)group.Element(Media + "keywords");
             Tags = group.Elements(Media + "category").Select(c => new MediaCategory { Value = c.Value }).ToList();
@@ -125,7 +125,7 @@ namespace Google.YouTube
             WatchPage = player == null ? null : new Uri(player);
             CommmentCount = (int?)entry.Elements(Gd + "comments").Elements(Gd + "feedLink").Attributes("countHint").FirstOrDefault() ?? 0;
 
-            string published = (string)entry.Element(atom + "published");
+            string published = (string)entry.Element(Atom + "published");
             if (published != null)
                 YouTubeEntry.Published = DateTime.Parse(published, CultureInfo.InvariantCulture);
             XElement statistics = entry.Element(Yt + "statistics");

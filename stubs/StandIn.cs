@@ -72,16 +72,24 @@ namespace Stubs
             string[] rest = path.Skip(1).ToArray();
             NameValueCollection query = HttpUtility.ParseQueryString(context.Request.Url.Query);
             string body;
-            switch (path[0])
+            try
             {
-                case "gdata.youtube.com": body = Api(rest, query); break;
-                case "www.youtube.com": body = rest[0] == "user" ? Channel(rest[1]) : Results(query["search_query"], int.Parse(query["page"] ?? "1")); break;
-                case "ads.youtube.com": body = KeywordTool(query); break;
-                case "www.google.com": body = Google(query); break;
-                case "www.bing.com": body = Bing(rest[0] == "videos", query["q"]); break;
-                default: body = Backlinks(query["q"]); break;
+                switch (path[0])
+                {
+                    case "gdata.youtube.com": body = Api(rest, query); break;
+                    case "www.youtube.com": body = rest[0] == "user" ? Channel(rest[1]) : Results(query["search_query"], int.Parse(query["page"] ?? "1")); break;
+                    case "ads.youtube.com": body = KeywordTool(query); break;
+                    case "www.google.com": body = Google(query); break;
+                    case "www.bing.com": body = Bing(rest[0] == "videos", query["q"]); break;
+                    default: body = Backlinks(query["q"]); break;
+                }
+                context.Response.StatusCode = body == null ? 404 : 200;
             }
-            context.Response.StatusCode = body == null ? 404 : 200;
+            catch (Exception e)
+            {
+                body = e.ToString();
+                context.Response.StatusCode = 500;
+            }
             context.Response.ContentType = path[0] == "gdata.youtube.com" ? "application/atom+xml; charset=utf-8" : path[0] == "ads.youtube.com" ? "application/json; charset=utf-8" : "text/html; charset=utf-8";
             byte[] bytes = Encoding.UTF8.GetBytes(body ?? "Not found");
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -76,7 +76,7 @@ namespace Tube_Detonator.Tests
             Assert.Equal(12000, info.SubscriberCount);
             Assert.Equal(340000, info.ViewCount);
             Assert.Equal(152340 + 48200, info.TotalVidViews);
-            Assert.Equal(new[] { "dogTrain001", "dogTrain002" }, info.Videos.Entries.Select(v => Youtuber.GetVideoIDFromUrl(v.WatchPage.AbsoluteUri).Split('&')[0]));
+            Assert.Equal(new[] { "Dog Training Basics", "Advanced Dog Training Tricks" }, info.Videos.Entries.Select(v => v.Title));
         }
 
         [Fact]
