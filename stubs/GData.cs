@@ -109,7 +109,7 @@ namespace Google.YouTube
         public string Keywords;
         public string Uploader;
         public int CommmentCount;
-        public List<MediaCategory> Tags = new List<MediaCategory>();
+        public List<MediaCategory> Tags;
         public Uri WatchPage;
         public YouTubeEntry YouTubeEntry = new YouTubeEntry();
 

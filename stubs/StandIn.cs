@@ -118,6 +118,11 @@ namespace Stubs
             return Videos().FirstOrDefault(v => A(v, "id") == id);
         }
 
+        private static List<XElement> Uploads(string name)
+        {
+            return Videos().Where(v => A(v, "uploader") == name).ToList();
+        }
+
         private static XElement User(string name)
         {
             return catalogue.Elements("user").FirstOrDefault(u => A(u, "name") == name);
@@ -134,7 +139,8 @@ namespace Stubs
         // the catalogue's keywords that share a word with the query
         private static List<string> Related(string query)
         {
-            return catalogue.Elements("keyword").Select(k => A(k, "text")).Where(k => Words(k).Intersect(Words(query)).Any()).ToList();
+            string[] words = Words(query);
+            return catalogue.Elements("keyword").Select(k => A(k, "text")).Where(k => Words(k).Intersect(words).Any()).ToList();
         }
 
         private static string Number(long number)
@@ -170,7 +176,7 @@ namespace Stubs
             XElement user = User(path[3]);
             if (user == null)
                 return null;
-            List<XElement> uploads = Videos().Where(v => A(v, "uploader") == path[3]).ToList();
+            List<XElement> uploads = Uploads(path[3]);
             if (path.Length == 5)
                 return Feed(uploads, url, query);
             return new XElement(Atom + "entry",
@@ -229,7 +235,7 @@ namespace Stubs
                 return null;
             return Page("<span class=\"subscriber-count\">" + Number((long)user.Attribute("subscribers")) + " subscribers</span>"
                 + "<span class=\"view-count\">" + Number((long)user.Attribute("views")) + " views</span>"
-                + Items(Videos().Where(v => A(v, "uploader") == name)));
+                + Items(Uploads(name)));
         }
 
         // by score: the catalogue's keywords that share a word with the query; from insight: the tags of the video
