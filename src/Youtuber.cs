@@ -182,7 +182,7 @@ namespace Tube_Detonator
 
             VideoBacklinkStats stats = new VideoBacklinkStats();
             HtmlNodeCollection nodes = doc.DocumentNode.SelectNodes(@".//*[@id='content_container']//b");
-            if(nodes.Count > 5){
+            if(nodes != null && nodes.Count > 5){
                 int.TryParse(nodes[2].InnerText,out stats.External_Backlinks);
                 int.TryParse(nodes[4].InnerText,out stats.Linking_Domains);
             }else{
@@ -930,10 +930,11 @@ namespace Tube_Detonator
             {
                 HtmlNodeCollection suggs = livesearch.SelectNodes(".//a");
                 List<string> keywords = new List<string>();
-                foreach (HtmlNode node in suggs)
-                {
-                    keywords.Add(node.InnerText);
-                }
+                if (suggs != null)
+                    foreach (HtmlNode node in suggs)
+                    {
+                        keywords.Add(node.InnerText);
+                    }
                 return keywords;
             }
             return new List<string>();
@@ -989,8 +990,9 @@ namespace Tube_Detonator
         {
             GoogleVideoResult gvr = new GoogleVideoResult();
             //search total results
-            
-            var url = "https://www.bing.com/search?q=" + Extensions.URLEncode(keyword);
+            if (exact)
+                keyword = "\"" + keyword + "\"";
+            var url = "https://www.bing.com/search?q=" + Extensions.URLEncode(keyword) + "&setlang=" + lang + "&cc=" + region;
             var web = new HtmlWeb();
             var doc = web.Load(url);
             var node = doc.DocumentNode.SelectSingleNode(".//*[@class='sb_count']");
@@ -1003,7 +1005,7 @@ namespace Tube_Detonator
                     if (!long.TryParse(Globals.ExtractNumbers(countString[1].Replace(",", "")), out gvr.SearchCount))
                         gvr.SearchCount =Convert.ToInt64(countString[0].Replace(",", ""));
 
-                    url = "https://www.bing.com/videos/search?q=" + Extensions.URLEncode(keyword);
+                    url = "https://www.bing.com/videos/search?q=" + Extensions.URLEncode(keyword) + "&setlang=" + lang + "&cc=" + region;
 
                     var nodes = web.Load(url).DocumentNode.SelectSingleNode(".//*[@id='rfPaneIn']");
                     if (nodes != null)
@@ -1012,8 +1014,8 @@ namespace Tube_Detonator
                         int count = 10;
 
                         var v = nodes.SelectNodes(".//span");
-                        if (v != null && v.Count < count)
-                            count = v.Count;
+                        if (v == null || v.Count < count)
+                            count = v != null ? v.Count : 0;
 
                         for (int k = 0; k < count; k++)
                         {

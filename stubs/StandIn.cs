@@ -286,10 +286,13 @@ namespace Stubs
             return Page("<span class=\"sb_count\">" + Number(found.Count) + " results</span>");
         }
 
-        // the external backlinks and linking domains of the video at the watch URL q
+        // the external backlinks and linking domains of the video at the watch URL q; no report for another URL
         private static string Backlinks(string q)
         {
-            XElement video = Video(Regex.Match(q, "[?&]v=([^&]*)").Groups[1].Value);
+            Match id = Regex.Match(q, "[?&]v=([^&]*)");
+            if (!id.Success)
+                return Page("<p>No report for " + HttpUtility.HtmlEncode(q) + "</p>");
+            XElement video = Video(id.Groups[1].Value);
             string head = "<div id=\"content_container\"><b>" + HttpUtility.HtmlEncode(q) + "</b>";
             if (video == null)
                 return Page(head + "<b>No data</b></div>");

@@ -190,6 +190,8 @@ namespace Tube_Detonator.Tests
             Youtuber.GoogleVideoResult bing = (Youtuber.GoogleVideoResult)reports[0]["gsrchcount"];
             Assert.Equal(3L, bing.SearchCount);
             Assert.Equal(3, bing.Top10Videos);
+            // quoted: "Leash Training for Stubborn Dogs" has both words, not the phrase
+            Assert.Equal(2L, ((Youtuber.GoogleVideoResult)reports[0]["gclocount"]).SearchCount);
             Assert.Equal(new[] { "dog training", "puppy training", "dog training tips" }, Youtuber.GetClueWords("leash training", "en", "us"));
         }
 
@@ -199,6 +201,11 @@ namespace Tube_Detonator.Tests
             Youtuber youtuber = Job("keyword", "sourdough bread", "suggkeywords", true, "region", "us", "language", "en");
             youtuber.GetDetonateData();
             Assert.Equal("sourdough bread", ((List<Dictionary<string, object>>)youtuber.Result).Single()["keyword"]);
+
+            // Bing's video pane with no videos in it
+            youtuber.Parameters["keyword"] = "cat food";
+            youtuber.GetDetonateData();
+            Assert.Equal(0, ((Youtuber.GoogleVideoResult)((List<Dictionary<string, object>>)youtuber.Result).Single()["gsrchcount"]).Top10Videos);
         }
 
         [Fact]
@@ -212,6 +219,9 @@ namespace Tube_Detonator.Tests
 
             youtuber.GetVideoBacklinkInfo("http://www.youtube.com/watch?v=unknown0000");
             Assert.Equal(0, ((Youtuber.VideoBacklinkStats)youtuber.Result).External_Backlinks);
+            // no report at all for a page that is not a video's
+            youtuber.GetVideoBacklinkInfo("http://www.youtube.com/user/pawsacademy");
+            Assert.Equal(0, ((Youtuber.VideoBacklinkStats)youtuber.Result).Linking_Domains);
         }
 
         [Fact]
