@@ -990,9 +990,8 @@ namespace Tube_Detonator
         {
             GoogleVideoResult gvr = new GoogleVideoResult();
             //search total results
-            if (exact)
-                keyword = "\"" + keyword + "\"";
-            var url = "https://www.bing.com/search?q=" + Extensions.URLEncode(keyword) + "&setlang=" + lang + "&cc=" + region;
+            string query = Extensions.URLEncode(exact ? "\"" + keyword + "\"" : keyword) + "&setlang=" + lang + "&cc=" + region;
+            var url = "https://www.bing.com/search?q=" + query;
             var web = new HtmlWeb();
             var doc = web.Load(url);
             var node = doc.DocumentNode.SelectSingleNode(".//*[@class='sb_count']");
@@ -1005,7 +1004,7 @@ namespace Tube_Detonator
                     if (!long.TryParse(Globals.ExtractNumbers(countString[1].Replace(",", "")), out gvr.SearchCount))
                         gvr.SearchCount =Convert.ToInt64(countString[0].Replace(",", ""));
 
-                    url = "https://www.bing.com/videos/search?q=" + Extensions.URLEncode(keyword) + "&setlang=" + lang + "&cc=" + region;
+                    url = "https://www.bing.com/videos/search?q=" + query;
 
                     var nodes = web.Load(url).DocumentNode.SelectSingleNode(".//*[@id='rfPaneIn']");
                     if (nodes != null)
