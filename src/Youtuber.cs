@@ -453,17 +453,17 @@ namespace Tube_Detonator
             {
                 string url = "http://www.google.com/search?q=" + Extensions.URLEncode(keyword);
                 string webpage = DownloadWebPage(url);
-                KeywordPos keywordR = new KeywordPos();
-                keywordR.Keyword = keyword;
+                KeywordPos keywordPos = new KeywordPos();
+                keywordPos.Keyword = keyword;
                 if (webpage.Contains("videobox") && webpage.Contains("youtube.com/watch"))
                 {
-                    keywordR.Found = true;
+                    keywordPos.Found = true;
                 }
                 else
                 {
-                    keywordR.Found = false;
+                    keywordPos.Found = false;
                 }
-                r.Add(keywordR);
+                r.Add(keywordPos);
                 Result = r;
                 if (Updated != null) Updated();
             }
@@ -608,15 +608,15 @@ namespace Tube_Detonator
         {
             url = url.Substring(url.IndexOf("?") + 1);
             string[] arrParams = url.Split(new char[] { '&' });
-            string url2 = "";
+            string videoId = "";
             foreach (string param in arrParams)
             {
                 if (param.StartsWith("v="))
                 {
-                    url2 = param.Substring(param.IndexOf("v=") + 2);
+                    videoId = param.Substring(param.IndexOf("v=") + 2);
                 }
             }
-            return url2;
+            return videoId;
         }
 
         public string DownloadWebPage(string Url)
@@ -689,42 +689,42 @@ namespace Tube_Detonator
             if (url.Length == 0)
                 return false;
 
-            string[] d = url.Split(new char[]{'?'});
-            if (d.Length < 2)
+            string[] urlParts = url.Split(new char[]{'?'});
+            if (urlParts.Length < 2)
                 return false;
-            string[] arrParams = d[1].Split(new char[] { '&' });
-            bool returnbool = false;
+            string[] arrParams = urlParts[1].Split(new char[] { '&' });
+            bool hasVideoId = false;
             foreach (string param in arrParams)
             {
                 if (param.StartsWith("v="))
                 {
-                    returnbool = true;
+                    hasVideoId = true;
                     break;
                 }
             }
-            return returnbool;
+            return hasVideoId;
         }
 
         public static string GetCleanURL(string url)
         {
-            string[] a = url.Split(new char[] { '?' });
-            string url1 = a[0];
-            string[] arrParams = a[1].Split(new char[] { '&' });
+            string[] urlParts = url.Split(new char[] { '?' });
+            string cleanUrl = urlParts[0];
+            string[] arrParams = urlParts[1].Split(new char[] { '&' });
             foreach (string param in arrParams)
             {
                 if (param.StartsWith("v="))
                 {
-                    url1 = url1 + "?" + param;
+                    cleanUrl = cleanUrl + "?" + param;
                 }
             }
-            return url1;
+            return cleanUrl;
         }
 
         public void GetKeywordsRank()
         {
             #region Properties
 
-                int PAGESIZE1 = Convert.ToInt32(Parameters["maxlimit"]);
+                int maxLimit = Convert.ToInt32(Parameters["maxlimit"]);
                 List<KeywordRank> keywordranks = (List<KeywordRank>)Parameters["keywords"];
                 string videoURL = Parameters["videourl"].ToString();
 
@@ -744,7 +744,7 @@ namespace Tube_Detonator
                 
                 String _feedUrl = "http://gdata.youtube.com/feeds/api/videos?q=" + urlencodedkeyword;
                 YouTubeRequestSettings settings = new YouTubeRequestSettings(APPLICATION_NAME, DEV);
-                settings.PageSize = PAGESIZE1;
+                settings.PageSize = maxLimit;
                 settings.AutoPaging = true;
                 YouTubeRequest request = new YouTubeRequest(settings);
                 Feed<Video> videoFeed = request.Get<Video>(new FeedQuery(_feedUrl));
@@ -758,7 +758,7 @@ namespace Tube_Detonator
                         break;
                     }
                     i++;
-                    if (i > PAGESIZE1)
+                    if (i > maxLimit)
                     {
                         rank = 0;
                         break;
@@ -881,31 +881,31 @@ namespace Tube_Detonator
             #endregion
 
             #region Init
-            List<Dictionary<string, object>> dict = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> report = new List<Dictionary<string, object>>();
             #endregion
 
             #region 1- Get Keyword Data
             //search results
-            Dictionary<string, object> un = GetKeywordDetoData(keyword, language, region);
-            dict.Add(un);
-            Result = dict;
+            Dictionary<string, object> keywordData = GetKeywordDetoData(keyword, language, region);
+            report.Add(keywordData);
+            Result = report;
             if (Updated != null) Updated();
             Thread.Sleep(Globals.GetRandomNum(150, 600));
 
             #region 2- Get Clue Keywords
             if (suggKeywords)
             {
-                List<string> kewywsss = GetClueWords(keyword, language, region);
-                foreach(string key in kewywsss)
+                List<string> clueKeywords = GetClueWords(keyword, language, region);
+                foreach(string key in clueKeywords)
                 {
                     if (Cancel)
                         break;
 
-                    Dictionary<string, object> dict1 = GetKeywordDetoData(Extensions.HtmlDecode(key), language, region);
-                    dict.Add(dict1);
+                    Dictionary<string, object> clueKeywordData = GetKeywordDetoData(Extensions.HtmlDecode(key), language, region);
+                    report.Add(clueKeywordData);
 
                     Thread.Sleep(Globals.GetRandomNum(100, 250));
-                    Result = dict;
+                    Result = report;
                     if (Updated != null) Updated();
                 }
             }
@@ -942,17 +942,17 @@ namespace Tube_Detonator
 
         private Dictionary<string, object> GetKeywordDetoData(string keyword, string lang, string region)
         {
-           GoogleVideoResult googbroad = GetGoogleSearchCount(keyword, lang, region, false);
+           GoogleVideoResult bingBroad = GetBingSearchCount(keyword, lang, region, false);
             Thread.Sleep(Globals.GetRandomNum(100, 250));
-            GoogleVideoResult googexact = GetGoogleSearchCount(keyword, lang, region, true);
+            GoogleVideoResult bingExact = GetBingSearchCount(keyword, lang, region, true);
 
             long ytcount = GetYoutubeResultCount(keyword);
             long ytcountclosed = GetYoutubeResultCountClosed(keyword);
 
             Dictionary<string, object> dict = new Dictionary<string, object>()
             {
-                {"gsrchcount", googbroad},
-                {"gclocount", googexact},
+                {"gsrchcount", bingBroad},
+                {"gclocount", bingExact},
                 {"ytcount", ytcount},
                 {"ytcountclosed", ytcountclosed},
                 {"keyword", keyword}
@@ -986,7 +986,7 @@ namespace Tube_Detonator
             return Convert.ToInt64(resultcount.Split(new char[] { ' ' })[1].Replace(",", ""));
         }
 
-        private GoogleVideoResult GetGoogleSearchCount(string keyword, string lang, string region, bool exact)
+        private GoogleVideoResult GetBingSearchCount(string keyword, string lang, string region, bool exact)
         {
             GoogleVideoResult gvr = new GoogleVideoResult();
             //search total results
@@ -997,24 +997,24 @@ namespace Tube_Detonator
             var node = doc.DocumentNode.SelectSingleNode(".//*[@class='sb_count']");
             if (node != null)
             {
-                var countString = node.InnerText.Split(new char[] { ' ' });
-                if (countString.Count() > 1)
+                var countWords = node.InnerText.Split(new char[] { ' ' });
+                if (countWords.Count() > 1)
                 {
                     
-                    if (!long.TryParse(Globals.ExtractNumbers(countString[1].Replace(",", "")), out gvr.SearchCount))
-                        gvr.SearchCount =Convert.ToInt64(countString[0].Replace(",", ""));
+                    if (!long.TryParse(Globals.ExtractNumbers(countWords[1].Replace(",", "")), out gvr.SearchCount))
+                        gvr.SearchCount =Convert.ToInt64(countWords[0].Replace(",", ""));
 
                     url = "https://www.bing.com/videos/search?q=" + query;
 
-                    var nodes = web.Load(url).DocumentNode.SelectSingleNode(".//*[@id='rfPaneIn']");
-                    if (nodes != null)
+                    var videoPane = web.Load(url).DocumentNode.SelectSingleNode(".//*[@id='rfPaneIn']");
+                    if (videoPane != null)
                     {
                         int i = 0;
                         int count = 10;
 
-                        var v = nodes.SelectNodes(".//span");
-                        if (v == null || v.Count < count)
-                            count = v != null ? v.Count : 0;
+                        var spans = videoPane.SelectNodes(".//span");
+                        if (spans == null || spans.Count < count)
+                            count = spans != null ? spans.Count : 0;
 
                         for (int k = 0; k < count; k++)
                         {
