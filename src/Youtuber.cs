@@ -405,8 +405,8 @@ namespace Tube_Detonator
             {
                 VideoInfoInt vInfo = new VideoInfoInt();
                 vInfo.Rank = Rank;
-                vInfo.Category = ((SimpleElement)aVideo.Tags[0]).Value;
-                vInfo.CommentCount = Convert.ToInt32(aVideo.CommmentCount);
+                vInfo.Category = aVideo.Tags[0].Value;
+                vInfo.CommentCount = aVideo.CommmentCount;
                 vInfo.Description = aVideo.Description;
                 if (aVideo.YouTubeEntry.Statistics != null)
                 {
@@ -425,7 +425,7 @@ namespace Tube_Detonator
                 else
                     vInfo.Keywords = aVideo.Keywords;
                 vInfo.Published = aVideo.YouTubeEntry.Published;
-	            vInfo.Rating = aVideo.YouTubeEntry.Rating != null ? Convert.ToDouble(aVideo.YouTubeEntry.Rating.Average) : 0;
+	            vInfo.Rating = aVideo.YouTubeEntry.Rating != null ? aVideo.YouTubeEntry.Rating.Average : 0;
                 vInfo.Title = aVideo.Title;
                 vInfo.Uploader = aVideo.Uploader;
                 vInfo.URL = aVideo.WatchPage.AbsoluteUri.Replace("&feature=youtube_gdata_player","");
@@ -536,13 +536,12 @@ namespace Tube_Detonator
         {
             if (!string.IsNullOrEmpty(this.Proxies) && this.UseProxy)
             {
-                string sd = GetWebPageData(strURL, this.Proxies);
-                return sd;
+                return GetWebPageData(strURL, this.Proxies);
             }
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(strURL);
             req.Method = "GET";
-            System.IO.StreamReader reader = new System.IO.StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream());
+            System.IO.StreamReader reader = new System.IO.StreamReader(req.GetResponse().GetResponseStream());
             string response = reader.ReadToEnd().Trim();
             reader.Close();
             return response;
@@ -598,7 +597,7 @@ namespace Tube_Detonator
             }
             req.Proxy = proxyObject;
 
-            System.IO.StreamReader reader = new System.IO.StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream());
+            System.IO.StreamReader reader = new System.IO.StreamReader(req.GetResponse().GetResponseStream());
             response = reader.ReadToEnd().Trim();
             reader.Close();
             return response;
@@ -642,9 +641,7 @@ namespace Tube_Detonator
 
         public static int StripNonNumeric(string str)
         {
-            string rtnStr = "";
-            rtnStr = Regex.Replace(str, @"\D", "");
-            return Convert.ToInt32(rtnStr);
+            return Convert.ToInt32(Regex.Replace(str, @"\D", ""));
         }
 
         public static List<VideoInfo> ConvertToVidInfo(List<VideoInfoInt> vidints)
@@ -654,16 +651,16 @@ namespace Tube_Detonator
                 VideoInfo vInfo = new VideoInfo();
                 vInfo.Rank = v.Rank.ToString();
                 vInfo.Category = v.Category;
-                vInfo.CommentCount = Globals.FormatNum(Convert.ToInt32(v.CommentCount));
+                vInfo.CommentCount = Globals.FormatNum(v.CommentCount);
                 vInfo.Description = v.Description;
-                vInfo.FavoriteCount = Globals.FormatNum(Convert.ToInt32(v.FavoriteCount));
+                vInfo.FavoriteCount = Globals.FormatNum(v.FavoriteCount);
                 vInfo.Keywords = v.Keywords;
                 vInfo.Published = Globals.GetRelativeTime(v.Published);
-                vInfo.Rating = v.Rating != 0 ? Convert.ToDouble(v.Rating).ToString("#.##") : "--";
+                vInfo.Rating = v.Rating != 0 ? v.Rating.ToString("#.##") : "--";
                 vInfo.Title = v.Title;
                 vInfo.Uploader = v.Uploader;
                 vInfo.URL = v.URL;
-                vInfo.ViewCount = Globals.FormatNum(Convert.ToInt32(v.ViewCount));
+                vInfo.ViewCount = Globals.FormatNum(v.ViewCount);
                 r.Add(vInfo);
             }
             return r;
@@ -829,8 +826,8 @@ namespace Tube_Detonator
             {
                 VideoInfoInt vInfo = new VideoInfoInt();
                 vInfo.Rank = Rank;
-                vInfo.Category = ((SimpleElement)aVideo.Tags[0]).Value;
-                vInfo.CommentCount = Convert.ToInt32(aVideo.CommmentCount);
+                vInfo.Category = aVideo.Tags[0].Value;
+                vInfo.CommentCount = aVideo.CommmentCount;
                 vInfo.Description = aVideo.Description;
                 if (aVideo.YouTubeEntry.Statistics != null)
                 {
@@ -849,7 +846,7 @@ namespace Tube_Detonator
                 else
                     vInfo.Keywords = aVideo.Keywords;
                 vInfo.Published = aVideo.YouTubeEntry.Published;
-                vInfo.Rating = aVideo.YouTubeEntry.Rating != null ? Convert.ToDouble(aVideo.YouTubeEntry.Rating.Average) : 0;
+                vInfo.Rating = aVideo.YouTubeEntry.Rating != null ? aVideo.YouTubeEntry.Rating.Average : 0;
                 vInfo.Title = aVideo.Title;
                 vInfo.Uploader = aVideo.Uploader;
                 vInfo.URL = aVideo.WatchPage.AbsoluteUri.Replace("&feature=youtube_gdata_player", "");

@@ -156,11 +156,6 @@ namespace Google.GData.YouTube
 
 namespace Google.GData.Extensions
 {
-    public class SimpleElement
-    {
-        public string Value;
-    }
-
     public class Rating
     {
         public double Average;
@@ -169,7 +164,8 @@ namespace Google.GData.Extensions
 
 namespace Google.GData.Extensions.MediaRss
 {
-    public class MediaCategory : SimpleElement
+    public class MediaCategory
     {
+        public string Value;
     }
 }
