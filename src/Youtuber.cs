@@ -344,12 +344,12 @@ namespace Tube_Detonator
         {
             #region Properties
 
-            string keyword = Parameters["videoid"].ToString();
+            string videoid = Parameters["videoid"].ToString();
 
             #endregion
 
             #region KeywordVolumes
-            string url = "https://ads.youtube.com/keyword_tool_ajax?action_get_kw_from_insight=1&query=" + Extensions.URLEncode(keyword);
+            string url = "https://ads.youtube.com/keyword_tool_ajax?action_get_kw_from_insight=1&query=" + Extensions.URLEncode(videoid);
             string json = GetWebPageData(url);
 
             System.Web.Script.Serialization.JavaScriptSerializer dser = new System.Web.Script.Serialization.JavaScriptSerializer();
