@@ -98,7 +98,7 @@ namespace Stubs
 
         #region Catalogue
 
-        private static string A(XElement element, string name)
+        private static string Attr(XElement element, string name)
         {
             return (string)element.Attribute(name) ?? "";
         }
@@ -115,17 +115,17 @@ namespace Stubs
 
         private static XElement Video(string id)
         {
-            return Videos().FirstOrDefault(v => A(v, "id") == id);
+            return Videos().FirstOrDefault(v => Attr(v, "id") == id);
         }
 
         private static List<XElement> Uploads(string name)
         {
-            return Videos().Where(v => A(v, "uploader") == name).ToList();
+            return Videos().Where(v => Attr(v, "uploader") == name).ToList();
         }
 
         private static XElement User(string name)
         {
-            return catalogue.Elements("user").FirstOrDefault(u => A(u, "name") == name);
+            return catalogue.Elements("user").FirstOrDefault(u => Attr(u, "name") == name);
         }
 
         // a video matches when each word of the query is in its title, description or tags; a quoted query is one phrase
@@ -133,14 +133,14 @@ namespace Stubs
         {
             query = query.Trim().ToLowerInvariant();
             string[] words = query.Length > 1 && query.StartsWith("\"") && query.EndsWith("\"") ? new[] { query.Trim('"') } : Words(query);
-            return Videos().Where(v => words.All(w => new[] { "title", "description", "tags" }.Any(f => A(v, f).ToLowerInvariant().Contains(w)))).ToList();
+            return Videos().Where(v => words.All(w => new[] { "title", "description", "tags" }.Any(f => Attr(v, f).ToLowerInvariant().Contains(w)))).ToList();
         }
 
         // the catalogue's keywords that share a word with the query
         private static List<string> Related(string query)
         {
             string[] words = Words(query);
-            return catalogue.Elements("keyword").Select(k => A(k, "text")).Where(k => Words(k).Intersect(words).Any()).ToList();
+            return catalogue.Elements("keyword").Select(k => Attr(k, "text")).Where(k => Words(k).Intersect(words).Any()).ToList();
         }
 
         private static string Number(long number)
@@ -155,7 +155,7 @@ namespace Stubs
 
         private static string Items(IEnumerable<XElement> videos)
         {
-            return string.Concat(videos.Select(v => "<div class=\"result-item *sr \"><a href=\"/watch?v=" + A(v, "id") + "\">" + HttpUtility.HtmlEncode(A(v, "title")) + "</a></div>"));
+            return string.Concat(videos.Select(v => "<div class=\"result-item *sr \"><a href=\"/watch?v=" + Attr(v, "id") + "\">" + HttpUtility.HtmlEncode(Attr(v, "title")) + "</a></div>"));
         }
 
         #endregion
@@ -182,8 +182,8 @@ namespace Stubs
             return new XElement(Atom + "entry",
                 new XElement(Atom + "title", path[3]),
                 new XElement(Yt + "statistics",
-                    new XAttribute("subscriberCount", A(user, "subscribers")),
-                    new XAttribute("viewCount", A(user, "views")),
+                    new XAttribute("subscriberCount", Attr(user, "subscribers")),
+                    new XAttribute("viewCount", Attr(user, "views")),
                     new XAttribute("totalUploadViews", uploads.Sum(v => (long)v.Attribute("views"))))).ToString();
         }
 
@@ -202,20 +202,20 @@ namespace Stubs
 
         private static XElement Entry(XElement video)
         {
-            string tags = A(video, "tags");
+            string tags = Attr(video, "tags");
             return new XElement(Atom + "entry",
-                new XElement(Atom + "id", "http://gdata.youtube.com/feeds/api/videos/" + A(video, "id")),
-                new XElement(Atom + "published", A(video, "published")),
-                new XElement(Atom + "title", A(video, "title")),
-                new XElement(Atom + "author", new XElement(Atom + "name", A(video, "uploader"))),
+                new XElement(Atom + "id", "http://gdata.youtube.com/feeds/api/videos/" + Attr(video, "id")),
+                new XElement(Atom + "published", Attr(video, "published")),
+                new XElement(Atom + "title", Attr(video, "title")),
+                new XElement(Atom + "author", new XElement(Atom + "name", Attr(video, "uploader"))),
                 new XElement(Media + "group",
-                    new XElement(Media + "description", A(video, "description")),
+                    new XElement(Media + "description", Attr(video, "description")),
                     tags == "" ? null : new XElement(Media + "keywords", tags),
-                    new XElement(Media + "category", A(video, "category")),
-                    new XElement(Media + "player", new XAttribute("url", "http://www.youtube.com/watch?v=" + A(video, "id") + "&feature=youtube_gdata_player"))),
-                new XElement(Yt + "statistics", new XAttribute("viewCount", A(video, "views")), new XAttribute("favoriteCount", A(video, "favorites"))),
-                A(video, "rating") == "" ? null : new XElement(Gd + "rating", new XAttribute("average", A(video, "rating"))),
-                new XElement(Gd + "comments", new XElement(Gd + "feedLink", new XAttribute("countHint", A(video, "comments")))));
+                    new XElement(Media + "category", Attr(video, "category")),
+                    new XElement(Media + "player", new XAttribute("url", "http://www.youtube.com/watch?v=" + Attr(video, "id") + "&feature=youtube_gdata_player"))),
+                new XElement(Yt + "statistics", new XAttribute("viewCount", Attr(video, "views")), new XAttribute("favoriteCount", Attr(video, "favorites"))),
+                Attr(video, "rating") == "" ? null : new XElement(Gd + "rating", new XAttribute("average", Attr(video, "rating"))),
+                new XElement(Gd + "comments", new XElement(Gd + "feedLink", new XAttribute("countHint", Attr(video, "comments")))));
         }
 
         #endregion
@@ -249,9 +249,9 @@ namespace Stubs
             else
             {
                 XElement video = Video(query["query"]);
-                keywords = video == null ? new List<string>() : A(video, "tags").Split(',').Select(t => t.Trim()).Where(t => t != "").ToList();
+                keywords = video == null ? new List<string>() : Attr(video, "tags").Split(',').Select(t => t.Trim()).Where(t => t != "").ToList();
             }
-            List<Dictionary<string, object>> counts = keywords.Select(text => catalogue.Elements("keyword").FirstOrDefault(k => A(k, "text") == text && k.Attribute("broad") != null))
+            List<Dictionary<string, object>> counts = keywords.Select(text => catalogue.Elements("keyword").FirstOrDefault(k => Attr(k, "text") == text && k.Attribute("broad") != null))
                 .Select(k => k == null ? null : new Dictionary<string, object> { { "broad", (long)k.Attribute("broad") }, { "exact", (long)k.Attribute("exact") }, { "phrase", (long)k.Attribute("phrase") } })
                 .ToList();
             return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "keywords", keywords }, { "count", counts } });
@@ -275,14 +275,14 @@ namespace Stubs
             XElement video = Matches(q).FirstOrDefault();
             if (video == null)
                 return Page("<p>No videos for " + HttpUtility.HtmlEncode(q) + "</p>");
-            return Page("<div class=\"videobox\"><a href=\"http://www.youtube.com/watch?v=" + A(video, "id") + "\">" + HttpUtility.HtmlEncode(A(video, "title")) + "</a></div>");
+            return Page("<div class=\"videobox\"><a href=\"http://www.youtube.com/watch?v=" + Attr(video, "id") + "\">" + HttpUtility.HtmlEncode(Attr(video, "title")) + "</a></div>");
         }
 
         private static string Bing(bool videos, string q)
         {
             List<XElement> found = Matches(q);
             if (videos)
-                return Page("<div id=\"rfPaneIn\">" + string.Concat(found.Select(v => "<span>" + HttpUtility.HtmlEncode(A(v, "title")) + "</span>")) + "</div>");
+                return Page("<div id=\"rfPaneIn\">" + string.Concat(found.Select(v => "<span>" + HttpUtility.HtmlEncode(Attr(v, "title")) + "</span>")) + "</div>");
             return Page("<span class=\"sb_count\">" + Number(found.Count) + " results</span>");
         }
 
@@ -296,7 +296,7 @@ namespace Stubs
             string head = "<div id=\"content_container\"><b>" + HttpUtility.HtmlEncode(q) + "</b>";
             if (video == null)
                 return Page(head + "<b>No data</b></div>");
-            string[] links = A(video, "links").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] links = Attr(video, "links").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             int domains = links.Select(l => new Uri(l).Host).Distinct().Count();
             return Page(head + "<b>External Backlinks</b><b>" + links.Length + "</b><b>Referring Domains</b><b>" + domains + "</b><b>Backlinks</b>"
                 + string.Concat(links.Select(l => "<p><a href=\"" + l + "\">" + l + "</a></p>")) + "</div>");
