@@ -641,7 +641,7 @@ namespace Tube_Detonator
 
         public static int StripNonNumeric(string str)
         {
-            return Convert.ToInt32(Regex.Replace(str, @"\D", ""));
+            return Convert.ToInt32(Globals.ExtractNumbers(str));
         }
 
         public static List<VideoInfo> ConvertToVidInfo(List<VideoInfoInt> vidints)
